@@ -16,13 +16,27 @@ internal sealed record AuthenticatedAccountSession(string AccessToken, Guid Acco
 
 internal static class AccountSessionStore
 {
-    private const string AccountApiMe = "https://game-portal.example/api/auth/me";
+    private const string PortalEnvironmentName = "KODOKUNA_PORTAL_URL";
+    private static string AccountApiMe => PortalUrl + "api/auth/me";
     // This entropy is not a credential. It merely binds the encrypted blob to
     // this application; Windows DPAPI performs the actual per-user encryption.
     private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("PriveMex.KodokunaLauncher.AccountSession.v1");
     private static readonly string SessionPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "KodokunaLauncher", "account-session.dat");
+
+    /// <summary>
+    /// The portal's base address, ending in a slash: KODOKUNA_PORTAL_URL when it is set and not
+    /// blank, else the public portal. Read on every use, so a change takes effect at once.
+    /// </summary>
+    internal static string PortalUrl
+    {
+        get
+        {
+            string? configured = Environment.GetEnvironmentVariable(PortalEnvironmentName);
+            return string.IsNullOrWhiteSpace(configured) ? "https://game-portal.example/" : configured.TrimEnd('/') + "/";
+        }
+    }
 
     public static AuthenticatedAccountSession? Load()
     {
@@ -91,7 +105,7 @@ internal static class AccountSessionStore
         if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized) return (null, true);
         if (!response.IsSuccessStatusCode) return (session, false);
 
-        await using Stream stream = await response.Content.ReadAsStreamAsync(cancellationToken);
+        using Stream stream = await response.Content.ReadAsStreamAsync(cancellationToken);
         using JsonDocument doc = await JsonDocument.ParseAsync(stream, cancellationToken: cancellationToken);
         JsonElement root = doc.RootElement;
         // The id is taken from "id", else "accountId", else the stored value; a string that is not
@@ -111,8 +125,8 @@ internal static class AccountSessionStore
 
 internal sealed class AccountLoginForm : Form
 {
-    private const string LoginUrl = "https://game-portal.example/api/auth/login";
-    private const string SiteAccountUrl = "https://game-portal.example/";
+    private static string LoginUrl => AccountSessionStore.PortalUrl + "api/auth/login";
+    private static string SiteAccountUrl => AccountSessionStore.PortalUrl;
     /// <summary>
     /// One shared client for all dialogs; per-request clients would each hold their own
     /// connections.
@@ -202,7 +216,9 @@ internal sealed class AccountLoginForm : Form
         box.BorderStyle = BorderStyle.FixedSingle;
         box.Font = new System.Drawing.Font("Segoe UI", 11f);
         box.UseSystemPasswordChar = hidden;
+#if NET
         box.PlaceholderText = hidden ? "Senha" : "nome@exemplo.com";
+#endif
     }
 
     private async Task LoginAsync()
