@@ -29,7 +29,7 @@ public sealed class LauncherTests
             Assert.False(RunLauncher());
         Assert.Equal(Stored with { AccountId = id, DisplayName = "Sakura" }, AccountSessionStore.Load());
 
-        new Portal("/api/auth/me", 200, "").Dispose();
+        new Portal("/api/auth/me", 200, "").Dispose(); // the setting now names a closed port: an outage
         Assert.False(RunLauncher());
         Assert.NotNull(AccountSessionStore.Load());
 
