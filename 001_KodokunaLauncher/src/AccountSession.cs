@@ -244,8 +244,9 @@ internal sealed class AccountLoginForm : Form
             }
             using JsonDocument doc = JsonDocument.Parse(json);
             JsonElement root = doc.RootElement;
-            // GetProperty throws KeyNotFoundException when a field is absent, which the catch
-            // filter does not include; a null token or text becomes an empty string.
+            // GetProperty throws KeyNotFoundException when a field is absent, and GetGuid a
+            // FormatException for an id that is not a GUID; both are shown like any other failure.
+            // A null token or text becomes an empty string.
             Session = new AuthenticatedAccountSession(
                 root.GetProperty("accessToken").GetString() ?? "",
                 root.GetProperty("accountId").GetGuid(),
@@ -257,7 +258,7 @@ internal sealed class AccountLoginForm : Form
             DialogResult = DialogResult.OK;
             Close();
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException or JsonException or IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException or JsonException or System.Collections.Generic.KeyNotFoundException or FormatException or IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException)
         {
             status.ForeColor = System.Drawing.Color.FromArgb(232, 142, 126);
             status.Text = ex.Message;

@@ -25,8 +25,9 @@ internal static class Program
                 }
                 else AccountSessionStore.Save(validated!);
             }
-            // An outage must not log the player out, so the stored session is kept.
-            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { }
+            // An outage, or an answer that cannot be read, must not log the player out, so the stored
+            // session is kept.
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException or FormatException) { }
         }
         if (session is null) Application.Run(new AccountLoginForm());
     }

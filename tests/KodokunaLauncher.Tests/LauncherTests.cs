@@ -33,6 +33,12 @@ public sealed class LauncherTests
         Assert.False(RunLauncher());
         Assert.NotNull(AccountSessionStore.Load());
 
+        // An answer the launcher cannot read keeps the session as an outage does.
+        foreach (string body in new[] { """{"id":"conta-1"}""", "<html></html>" })
+            using (new Portal("/api/auth/me", 200, body))
+                Assert.False(RunLauncher());
+        Assert.NotNull(AccountSessionStore.Load());
+
         using (new Portal("/api/auth/me", 401, ""))
             Assert.True(RunLauncher());
         Assert.False(File.Exists(SessionFile));
@@ -59,6 +65,10 @@ public sealed class LauncherTests
             Assert.Equal((DialogResult.Cancel, "E-mail ou senha incorretos.", null), SignIn());
         using (new Portal("/api/auth/login", 400, """{"detail":"Informe o e-mail e a senha."}"""))
             Assert.Equal((DialogResult.Cancel, "Informe o e-mail e a senha.", null), SignIn());
+        // A success answer that lacks a field or carries an id that is not a GUID is shown, not thrown.
+        foreach (string body in new[] { """{"accountId":"conta-1"}""", """{"accessToken":"token-2","accountId":"conta-1"}""" })
+            using (new Portal("/api/auth/login", 200, body))
+                Assert.NotEqual("Verificando conta…", SignIn().Status);
         Assert.Null(AccountSessionStore.Load());
 
         using var portal = new Portal("/api/auth/login", 200,
